@@ -34,7 +34,7 @@ class Uninstaller {
         TryDeleteShortcut(Path.Combine(desk, "FTB Link.lnk"), dir);
         TryDeleteShortcut(Path.Combine(startMenu, "FTB Link.lnk"), dir);
         try {
-            string batPath = Path.Combine(desk, "FTBLink.bat");
+            string batPath = Path.Combine(desk, "FTB Link.bat");
             if (File.Exists(batPath) && File.ReadAllText(batPath).ToLower().Contains(dir.ToLower())) {
                 File.Delete(batPath);
                 Log("deleted bat shortcut");
