@@ -43,11 +43,13 @@ public class WizardTests : IDisposable
 
     // 弹出的消息框：记下文字，以 answer 关闭（测试不能留下打开的消息框）
     DialogResult answer = DialogResult.OK;
+    Action onBox;   // 消息框还开着时做的检查
     void AnswerBoxes(object sender, EventArgs e)
     {
         foreach (Form box in Application.OpenForms.Cast<Form>().Where(x => x.Modal).ToArray())
         {
             boxes.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
+            onBox?.Invoke();
             box.DialogResult = answer;
         }
     }
@@ -209,7 +211,7 @@ public class WizardTests : IDisposable
     }
 
     [Fact]
-    public void Uninstall_AnsweredNo_LeavesEverything()
+    public void Uninstall_AnsweredNo_LeavesEverything_Yes_RemovesFolderAfterLastBox()
     {
         string here = AppDomain.CurrentDomain.BaseDirectory;   // 卸载器以所在目录为安装目录
         string err;
@@ -220,6 +222,18 @@ public class WizardTests : IDisposable
         Assert.StartsWith("确定要卸载 FTB Link 吗？", boxes.Single());
         Assert.True(File.Exists(Path.Combine(desk, "FTB Link.bat")));
         Assert.NotNull(Registry.CurrentUser.OpenSubKey(UninstallKey));
+        // 是：最后的消息框关上后才安排删目录（卸载器还开着时，目录里的 exe 删不掉）
+        string log = Path.Combine(Path.GetTempPath(), "ftblink_uninstall.log"), path = Environment.GetEnvironmentVariable("PATH");
+        File.Delete(log);
+        string atLastBox = null;
+        onBox = () => atLastBox = File.ReadAllText(log);
+        answer = DialogResult.Yes;
+        Environment.SetEnvironmentVariable("PATH", root);   // 这里没有 cmd.exe：测试目录不会被删
+        try { Assembly.Load(UninstallerExe()).EntryPoint.Invoke(null, new object[] { new string[0] }); }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        Assert.StartsWith("已卸载。", boxes.Last());
+        Assert.DoesNotContain("rmdir", atLastBox);
+        Assert.Contains("rmdir: ", File.ReadAllText(log));
     }
 
     [Fact]

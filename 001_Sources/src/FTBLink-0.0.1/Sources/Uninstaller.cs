@@ -64,6 +64,9 @@ class Uninstaller {
             Log("registry key removed");
         } catch (Exception ex) { Log("registry: " + ex.Message); }
 
+        if (!silent)
+            MessageBox.Show("已卸载。桌面和开始菜单的快捷方式、注册表项、安装目录都已清除。", "FTB Link");
+
         try {
             var psi = new ProcessStartInfo();
             psi.FileName = "cmd.exe";
@@ -72,9 +75,6 @@ class Uninstaller {
             Process.Start(psi);
             Log("scheduled dir removal");
         } catch (Exception ex) { Log("rmdir: " + ex.Message); }
-
-        if (!silent)
-            MessageBox.Show("已卸载。桌面和开始菜单的快捷方式、注册表项、安装目录都已清除。", "FTB Link");
     }
 
     static void TryDeleteShortcut(string lnk, string dir) {
