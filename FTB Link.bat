@@ -1,2 +1,0 @@
-﻿@echo off
-start "" "/tmp/ftblink/FTBLinkClient.exe"
