@@ -18,7 +18,7 @@ internal class WizardForm : Form
     const string AppVersion = "7.2.14";
     const string ClientExe = "FTBLinkClient.exe";
     static readonly string[] RequiredInstallFiles = new[] {
-        "FTBLinkClient.exe",
+        ClientExe,
         "_internal/base_library.zip",
         "_internal/python312.dll",
         "_internal/tcl86t.dll",
@@ -69,7 +69,7 @@ internal class WizardForm : Form
     internal void DumpAll(string path)
     {
         var sb = new StringBuilder();
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < pages.Length; i++)
         {
             ShowStep(i);
             sb.AppendLine("--- step " + i + "  host=" + pageHost.Bounds);
@@ -121,7 +121,7 @@ internal class WizardForm : Form
         Controls.Add(pageHost);
 
         pages = new Panel[4];
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < pages.Length; i++)
         {
             pages[i] = new Panel();
             pages[i].Dock = DockStyle.Fill;
