@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.IO.Compression;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices.ComTypes;
 using System.Text;
